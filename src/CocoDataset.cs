@@ -67,12 +67,13 @@ namespace YOLOmarker
 
             string text = File.ReadAllText(jsonPath, Encoding.UTF8);
 
-            CocoDataset ds = JsonConvert.DeserializeObject<CocoDataset>(text);
+            CocoDataset ds = JsonConvert.DeserializeObject<CocoDataset>(text, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
             if (ds == null)
                 throw new InvalidDataException("Failed to deserialize COCO dataset.");
 
-            // Loading only fills in missing collections and does not validate. A missing
-            // "licenses" array stays empty until NormalizeForRoboflow adds the default license.
+            // Loading only fills in missing collections and does not validate. The file's
+            // "licenses" array replaces the default license; a missing one keeps the default, and
+            // a null one stays empty until NormalizeForRoboflow adds the default license.
             ds.EnsureCollections();
             return ds;
         }
@@ -919,8 +920,7 @@ namespace YOLOmarker
             for (int i = 0; i < ordered.Count; i++)
             {
                 YoloPoseCategoryMeta c = ordered[i];
-                // The first pass uses YoloClassIndex as the category id, not CocoCategoryId.
-                ds.AddCategory(c.YoloClassIndex, c.Name, "none");
+                ds.AddCategory(c.CocoCategoryId, c.Name, "none");
             }
 
             // Second pass: convert the known COCO categories to keypoint categories.
@@ -929,10 +929,8 @@ namespace YOLOmarker
             {
                 YoloPoseCategoryMeta cat = ordered[i];
                 int categoryId = cat.CocoCategoryId;
-                // Removal is by COCO category id. A first-pass entry therefore survives only when
-                // no category has a CocoCategoryId equal to its class index. Re-added entries go
-                // to the end of the list, so with sequential metadata starting at 0 the final
-                // order is still class-index order.
+                // Removal is by COCO category id, so each first-pass entry is replaced. Re-added
+                // entries go to the end of the list, so the final order is class-index order.
                 ds.Categories.RemoveAll(x => x != null && x.Id == categoryId);
 
                 if (meta.KeypointCount > 0)
