@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace YOLOmarker
@@ -97,18 +98,12 @@ namespace YOLOmarker
 
         public Dictionary<int, YoloPoseCategoryMeta> BuildYoloClassIndexToMetaMap()
         {
-            Dictionary<int, YoloPoseCategoryMeta> map = new Dictionary<int, YoloPoseCategoryMeta>();
-            foreach (YoloPoseCategoryMeta c in Categories)
-                map[c.YoloClassIndex] = c;
-            return map;
+            return Categories.ToDictionary(x => x.YoloClassIndex);
         }
 
         public Dictionary<int, YoloPoseCategoryMeta> BuildCocoCategoryIdToMetaMap()
         {
-            Dictionary<int, YoloPoseCategoryMeta> map = new Dictionary<int, YoloPoseCategoryMeta>();
-            foreach (YoloPoseCategoryMeta c in Categories)
-                map[c.CocoCategoryId] = c;
-            return map;
+            return Categories.ToDictionary(x => x.CocoCategoryId);
         }
     }
 }
