@@ -1275,9 +1275,9 @@ namespace YOLOmarker
         /// outputRoot/train/labels/*.txt
         /// outputRoot/valid/labels/*.txt
         /// outputRoot/test/labels/*.txt
-        /// with optional cloned images.
+        /// with optional copied images.
         ///
-        /// Use this when one ds section corresponds to one split.
+        /// Use this when one dataset corresponds to one split.
         /// </summary>
         public void ToYoloPoseSplitFolder(
             string outputRootFolder,
